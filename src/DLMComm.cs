@@ -83,7 +83,7 @@ namespace MelviRix.Osci
             var ret = _comm.Send(cmd);
             if (ret)
             {
-                ret = _comm.Receive(out buf);
+                ret = _comm.Receive(ref buf);
             }
             return ret;
         }
@@ -199,7 +199,7 @@ namespace MelviRix.Osci
             if (_comm != null && ToggleHeaderOnOff(false))
             {
                 UInt16 regVal = 0;
-                if (ToggleHeaderOnOff(false) && _comm.QueryValue<UInt16>(":STATus:CONDition?", UInt16.TryParse, out regVal))
+                if (ToggleHeaderOnOff(false) && _comm.QueryValue<UInt16>(":STATus:CONDition?", UInt16.TryParse, ref regVal))
                 {
                     if (isDLSeries)
                     {
@@ -231,7 +231,7 @@ namespace MelviRix.Osci
             {
                 int data = 0;
                 // A channel counts as present only when DISPLAY? returns exactly 1.
-                if (ToggleHeaderOnOff(false) && _comm.QueryValue<int>(GetChParam(ch) + "DISPLAY?", Int32.TryParse, out data))
+                if (ToggleHeaderOnOff(false) && _comm.QueryValue<int>(GetChParam(ch) + "DISPLAY?", Int32.TryParse, ref data))
                 {
                     exist = data == 1;
                     ret = true;
@@ -247,7 +247,7 @@ namespace MelviRix.Osci
             if (_comm != null)
             {
                 Int64 data = 0;
-                if (ToggleHeaderOnOff(false) && _comm.QueryValue<Int64>(":WAVeform:LENGth?", Int64.TryParse, out data))
+                if (ToggleHeaderOnOff(false) && _comm.QueryValue<Int64>(":WAVeform:LENGth?", Int64.TryParse, ref data))
                 {
                     length = data;
                     ret = true;
@@ -263,8 +263,8 @@ namespace MelviRix.Osci
             triggerPos = 0;
             double samplingRate = 1;
             bool ret = ToggleHeaderOnOff(false) &&
-                _comm.QueryValue<double>(":WAVEFORM:SRATE?", double.TryParse, out samplingRate) &&
-                _comm.QueryValue<long>(":WAVEFORM:TRIGGER?", Int64.TryParse, out triggerPos);
+                _comm.QueryValue<double>(":WAVEFORM:SRATE?", double.TryParse, ref samplingRate) &&
+                _comm.QueryValue<long>(":WAVEFORM:TRIGGER?", Int64.TryParse, ref triggerPos);
             if (ret)
             {
                 // Converts the sample rate into seconds per point, for example 1e6 S/s gives an
@@ -282,8 +282,8 @@ namespace MelviRix.Osci
             // Selecting a two-point slice sets the trace and the WORD format, so that OFFSET? and
             // RANGE? refer to channel ch.
             bool ret = SelectWaveformSlice(ch, 0, 2) && ToggleHeaderOnOff(false) &&
-                _comm.QueryValue<double>(":WAVEFORM:OFFSET?", double.TryParse, out offset) &&
-                _comm.QueryValue<double>(":WAVEFORM:RANGE?", double.TryParse, out scale);
+                _comm.QueryValue<double>(":WAVEFORM:OFFSET?", double.TryParse, ref offset) &&
+                _comm.QueryValue<double>(":WAVEFORM:RANGE?", double.TryParse, ref scale);
             if (ret)
             {
                 // The range becomes units per raw count. For example, a range of 10 on a DLM model
@@ -327,7 +327,7 @@ namespace MelviRix.Osci
 
                     span.Restart();
                     ret = ToggleHeaderOnOff(false) && _comm.Send(":WAVeform:SEND?") &&
-                        _comm.ReceiveBlockData(out buf, 1);
+                        _comm.ReceiveBlockData(ref buf, 1);
                     if (ret)
                     {
                         // The block must contain exactly two bytes per point in the half-open
@@ -450,7 +450,7 @@ namespace MelviRix.Osci
                 {
                     // Waits four seconds after the request before reading the image block.
                     System.Threading.Thread.Sleep(4000);
-                    ret = _comm.ReceiveBlockData(out data, 1);
+                    ret = _comm.ReceiveBlockData(ref data, 1);
                 }
 
                 // Nothing is written when the reply is empty. A file write error is only printed

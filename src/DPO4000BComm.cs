@@ -52,7 +52,7 @@ namespace MelviRix.Osci
             var ret = _comm.Send(cmd);
             if (ret)
             {
-                ret = _comm.Receive(out buf);
+                ret = _comm.Receive(ref buf);
             }
             return ret;
         }
@@ -200,8 +200,8 @@ namespace MelviRix.Osci
                 double scale = 0;
                 string str = "";
                 ret = ToggleHeaderOnOff(false) && 
-                    _comm.QueryValue<double>(":WFMOutpre:XZEro?", double.TryParse, out offset) &&
-                    _comm.QueryValue<double>(":WFMOutpre:XINcr?", double.TryParse, out scale) &&
+                    _comm.QueryValue<double>(":WFMOutpre:XZEro?", double.TryParse, ref offset) &&
+                    _comm.QueryValue<double>(":WFMOutpre:XINcr?", double.TryParse, ref scale) &&
                     _comm.QueryValue(":WFMOutpre:XUNit?", out str);
                 if (ret)
                 {
@@ -230,8 +230,8 @@ namespace MelviRix.Osci
             if (ret)
             {
                 ret = ToggleHeaderOnOff(false) &&
-                _comm.QueryValue<double>(":WFMOutpre:YZEro?", double.TryParse, out offset) &&
-                _comm.QueryValue<double>(":WFMOutpre:YMUlt?", double.TryParse, out scale);
+                _comm.QueryValue<double>(":WFMOutpre:YZEro?", double.TryParse, ref offset) &&
+                _comm.QueryValue<double>(":WFMOutpre:YMUlt?", double.TryParse, ref scale);
             }
             return ret;
         }
@@ -268,7 +268,7 @@ namespace MelviRix.Osci
 
                     span.Restart();
                     ret = ToggleHeaderOnOff(false) && _comm.Send("CURVe?") &&
-                        _comm.ReceiveBlockData(out buf, 0);
+                        _comm.ReceiveBlockData(ref buf, 0);
                     if (ret)
                     {
                         // Expects two bytes per point for the half-open range [start, end). Any
