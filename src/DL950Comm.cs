@@ -541,7 +541,7 @@ namespace MelviRix.Osci
 
         /// <summary>
         /// When not connected, a temporary session is opened just for this command and then closed.
-        /// It accepts only DL850-family model strings.
+        /// It accepts only DL950 models, as Open does.
         /// </summary>
         public bool TurnLcdOn(string host)
         {
@@ -552,7 +552,7 @@ namespace MelviRix.Osci
 
             TMCTL.TMCTLComm sendComm = new TMCTL.TMCTLComm();
 
-            bool mainOK = sendComm.Open(host, 8, (modelStr) => { return (modelStr.StartsWith("DL850EV") || modelStr.StartsWith("DL850E") || modelStr.StartsWith("DL850")); });
+            bool mainOK = sendComm.Open(host, 8, (modelStr) => { return modelStr.StartsWith("DL950"); });
             if (mainOK)
             {
                 mainOK = sendComm.Send(":SYSTem:LCD:MODE 1");
@@ -571,7 +571,7 @@ namespace MelviRix.Osci
 
             TMCTL.TMCTLComm sendComm = new TMCTL.TMCTLComm();
 
-            bool mainOK = sendComm.Open(host, 8, (modelStr) => { return (modelStr.StartsWith("DL850EV") || modelStr.StartsWith("DL850E") || modelStr.StartsWith("DL850")); });
+            bool mainOK = sendComm.Open(host, 8, (modelStr) => { return modelStr.StartsWith("DL950"); });
             if (mainOK)
             {
                 mainOK = sendComm.Send(":SYSTem:LCD:MODE 0");
@@ -858,7 +858,7 @@ namespace MelviRix.Osci
             if (retOK)
             {
                 // Commands stop at the first failure but the loop still runs to the end. With no
-                // connection, a temporary DL850-family session is opened and always closed.
+                // connection, a temporary DL950 session is opened and always closed.
                 for (int i = 0; i < cmdList.Count; i++)
                 {
                     if (retOK)
@@ -872,7 +872,7 @@ namespace MelviRix.Osci
 
                 sendComm = new TMCTL.TMCTLComm();
 
-                retOK = sendComm.Open(host, 8, (modelStr) => { return (modelStr.StartsWith("DL850EV") || modelStr.StartsWith("DL850E") || modelStr.StartsWith("DL850")); });
+                retOK = sendComm.Open(host, 8, (modelStr) => { return modelStr.StartsWith("DL950"); });
                 if (retOK)
                 {
                     for (int i = 0; i < cmdList.Count; i++)
