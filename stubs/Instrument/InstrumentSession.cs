@@ -1,7 +1,8 @@
 // Plain stand-in for the instruments (a device, not rebuilt): the state of one connection. A set
-// command ("path value") stores its value under its path; a query ("path?" with arguments)
-// answers what is stored, or 0. Acquisition, latches, clock and waveform data are computed from
-// the state and the clock. Paths compare without case and without their leading ':'.
+// command ("path value") stores its value under its path (a number with a unit as the plain
+// number); a query ("path?" with arguments) answers what is stored, or 0. Acquisition, latches,
+// clock and waveform data are computed from the state and the clock. Paths compare without case
+// and without their leading ':'.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace MelviRix.Stubs.Instrument
 {
@@ -88,7 +90,7 @@ namespace MelviRix.Stubs.Instrument
                     _lastLatch = SampleCount();
                     break;
                 default:
-                    _values[key] = arg;
+                    _values[key] = PlainNumber(arg);
                     break;
             }
         }
@@ -102,9 +104,9 @@ namespace MelviRix.Stubs.Instrument
                 case "STATUS:CONDITION":
                     return Line(((_acqClock.IsRunning ? 0x1001 : 0) | (_recording ? 2 : 0)).ToString());
                 case "SYSTEM:CLOCK:DATE":
-                    return Line(DateTime.Now.ToString("\"yyyy/MM/dd\"", CultureInfo.InvariantCulture));
+                    return Line("\"" + DateTime.Now.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) + "\"");
                 case "SYSTEM:CLOCK:TIME":
-                    return Line(DateTime.Now.ToString("\"HH:mm:ss\"", CultureInfo.InvariantCulture));
+                    return Line("\"" + DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + "\"");
                 case "CONTROL:FREE:STIME":
                     return Line(_startTime.HasValue
                         ? _startTime.Value.ToString("yyyy,M,d,H,m,s,ffffff", CultureInfo.InvariantCulture)
@@ -140,6 +142,22 @@ namespace MelviRix.Stubs.Instrument
                 default:
                     return Line(Get(key));
             }
+        }
+
+        /// <summary>
+        /// A number with a unit ("40Hz", "5kHz", "500mV") is kept as the plain number in that
+        /// unit, as an instrument answers it.
+        /// </summary>
+        private static string PlainNumber(string arg)
+        {
+            Match m = Regex.Match(arg, @"^([-+]?[0-9.]+(?:[eE][-+]?[0-9]+)?)(k|M|m|u)?(Hz|V|s)$");
+            if (!m.Success)
+            {
+                return arg;
+            }
+            double prefix = m.Groups[2].Value == "k" ? 1e3 : m.Groups[2].Value == "M" ? 1e6
+                : m.Groups[2].Value == "m" ? 1e-3 : m.Groups[2].Value == "u" ? 1e-6 : 1;
+            return (double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) * prefix).ToString(CultureInfo.InvariantCulture);
         }
 
         private string Get(string key)
@@ -203,7 +221,7 @@ namespace MelviRix.Stubs.Instrument
         /// </summary>
         public static short Sample(int ch, int sub, long i)
         {
-            return (short)Math.Round(10000 * Math.Sin(2 * Math.PI * (i % 100) / 100.0 + ch + sub / 2.0));
+            return (short)Math.Round(10000 * Math.Sin(2 * Math.PI * (i % 100) / 100.0 + ch + sub / 4.0));
         }
 
         /// <summary>
