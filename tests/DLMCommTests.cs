@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static MelviRix.Osci.Tests.Stands;
 
 namespace MelviRix.Osci.Tests
 {
@@ -13,13 +14,6 @@ namespace MelviRix.Osci.Tests
             DLMComm dev = new DLMComm();
             Assert.True(dev.Open(Stands.Instrument(profile)));
             return dev;
-        }
-
-        private static string Query(IOscilloscopeComm dev, string cmd)
-        {
-            string reply;
-            Assert.True(dev.TestCommand(cmd, out reply));
-            return reply;
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static MelviRix.Osci.Tests.Stands;
 
 namespace MelviRix.Osci.Tests
 {
@@ -12,13 +13,6 @@ namespace MelviRix.Osci.Tests
             DPO4000BComm dev = new DPO4000BComm();
             Assert.True(dev.Open(Stands.Instrument("DPO4054B")));
             return dev;
-        }
-
-        private static string Query(IOscilloscopeComm dev, string cmd)
-        {
-            string reply;
-            Assert.True(dev.TestCommand(cmd, out reply));
-            return reply;
         }
 
         [Fact]

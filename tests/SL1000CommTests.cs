@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using static MelviRix.Osci.Tests.Stands;
 
 namespace MelviRix.Osci.Tests
 {
@@ -13,13 +14,6 @@ namespace MelviRix.Osci.Tests
             SL1000Comm dev = new SL1000Comm();
             Assert.True(dev.Open(Stands.Instrument("SL1000")));
             return dev;
-        }
-
-        private static string Query(IOsciDeviceComm dev, string cmd)
-        {
-            string reply;
-            Assert.True(dev.TestCommand(cmd, out reply));
-            return reply;
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MelviRix.Stubs.Instrument;
+using Xunit;
 
 namespace MelviRix.Osci.Tests
 {
@@ -26,6 +27,23 @@ namespace MelviRix.Osci.Tests
                 }
                 return "127.0.0.1," + server.Port;
             }
+        }
+
+        /// <summary>
+        /// A raw query through the device's TestCommand.
+        /// </summary>
+        public static string Query(IOsciDeviceComm dev, string cmd)
+        {
+            string reply;
+            Assert.True(dev.TestCommand(cmd, out reply));
+            return reply;
+        }
+
+        public static string Query(IOscilloscopeComm dev, string cmd)
+        {
+            string reply;
+            Assert.True(dev.TestCommand(cmd, out reply));
+            return reply;
         }
     }
 }

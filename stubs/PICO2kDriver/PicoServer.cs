@@ -4,15 +4,12 @@
 // 0x10000000 and a UTF-8 JSON body. Each connection drives its own simulated device, whose
 // sample count grows with the elapsed time times the configured sample rate.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 
 namespace MelviRix.Stubs.PICO2kDriver
 {
@@ -22,88 +19,39 @@ namespace MelviRix.Stubs.PICO2kDriver
         private const int AckFlag = 0x10000000;
         private const short AdMax = 32767;
 
-        private readonly List<TcpClient> _clients = new List<TcpClient>();
-        private TcpListener _listener;
+        private readonly LoopbackServer _server = new LoopbackServer(Serve);
 
-        public int Port { get; private set; }
+        public int Port => _server.Port;
 
-        public void Start(int port)
-        {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
+        public void Start(int port) => _server.Start(port);
 
-        public void Stop()
-        {
-            _listener.Stop();
-            lock (_clients)
-            {
-                _clients.ForEach(c => c.Close());
-                _clients.Clear();
-            }
-        }
+        public void Stop() => _server.Stop();
 
-        private void AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                lock (_clients)
-                {
-                    _clients.Add(client);
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
-        }
-
-        private void Serve(TcpClient client)
+        private static void Serve(NetworkStream stream)
         {
             PicoDevice device = new PicoDevice();
-            try
+            BinaryReader reader = new BinaryReader(stream);
+            while (true)
             {
-                NetworkStream stream = client.GetStream();
-                BinaryReader reader = new BinaryReader(stream);
-                while (true)
+                byte[] header = reader.ReadBytes(10);
+                if (header.Length < 10 || header[0] != 0x4E || header[1] != 0x59)
                 {
-                    byte[] header = reader.ReadBytes(10);
-                    if (header.Length < 10 || header[0] != 0x4E || header[1] != 0x59)
-                    {
-                        break;
-                    }
-                    int type = BitConverter.ToInt32(header, 2);
-                    byte[] payload = reader.ReadBytes(BitConverter.ToInt32(header, 6));
-                    byte[] tail = reader.ReadBytes(2);
-                    if (tail.Length < 2 || tail[0] != 0x4E || tail[1] != 0x59)
-                    {
-                        break;
-                    }
-                    byte[] body = device.Handle(type, payload);
-                    byte[] packet = new byte[] { 0x4E, 0x59 }
-                        .Concat(BitConverter.GetBytes(type + AckFlag))
-                        .Concat(BitConverter.GetBytes(body.Length))
-                        .Concat(body)
-                        .Concat(new byte[] { 0x4E, 0x59 }).ToArray();
-                    stream.Write(packet, 0, packet.Length);
+                    break;
                 }
-            }
-            catch (Exception)
-            {
-                // The caller went away or the server stopped.
-            }
-            client.Close();
-            lock (_clients)
-            {
-                _clients.Remove(client);
+                int type = BitConverter.ToInt32(header, 2);
+                byte[] payload = reader.ReadBytes(BitConverter.ToInt32(header, 6));
+                byte[] tail = reader.ReadBytes(2);
+                if (tail.Length < 2 || tail[0] != 0x4E || tail[1] != 0x59)
+                {
+                    break;
+                }
+                byte[] body = device.Handle(type, payload);
+                byte[] packet = new byte[] { 0x4E, 0x59 }
+                    .Concat(BitConverter.GetBytes(type + AckFlag))
+                    .Concat(BitConverter.GetBytes(body.Length))
+                    .Concat(body)
+                    .Concat(new byte[] { 0x4E, 0x59 }).ToArray();
+                stream.Write(packet, 0, packet.Length);
             }
         }
 
