@@ -18,11 +18,11 @@ namespace MelviRix.TMCTL
     /// </summary>
     public class TMCTLComm
     {
-        public static readonly int DefaultPort = 10001;
+        private static readonly int DefaultPort = 10001;
         /// <summary>
         /// Milliseconds a Receive waits for the instrument before it fails.
         /// </summary>
-        public static readonly int ReceiveTimeout = 3000;
+        private static readonly int ReceiveTimeout = 3000;
 
         private Socket _socket = null;
         private readonly byte[] _rcvBuf = new byte[65536];
