@@ -76,7 +76,14 @@ namespace MelviRix.Stubs.Instrument
                     StopAcq();
                     break;
                 case "ACQUIRE:STATE":
-                    if (arg.ToUpperInvariant() == "RUN") StartAcq(); else StopAcq();
+                    if (arg.ToUpperInvariant() == "RUN")
+                    {
+                        StartAcq();
+                    }
+                    else
+                    {
+                        StopAcq();
+                    }
                     break;
                 case "MRECORD:START":
                     _recording = true;
