@@ -124,15 +124,15 @@ namespace MelviRix.Osci
 
     public enum OrTriggerType
     {
-        Nothing,
         Dont,
+        Nothing,
     }
 
     public enum AndTriggerType
     {
+        Dont,
         Off,
         Nothing,
-        Dont,
     }
 
     public enum CalibProperty

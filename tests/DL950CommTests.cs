@@ -110,6 +110,7 @@ namespace MelviRix.Osci.Tests
             Assert.Equal(RangeType.SV_10V, dev.Device.Channels[2].Range);
             Assert.Equal(RangeType.SV_500MV, dev.Device.Channels[3].Range);
             Assert.Equal("OFF", Query(dev, ":ACQuire:RTOut:MODE?"));
+            Assert.Equal("ONSTart", Query(dev, ":TRIGger:MODE?"));
             dev.Close();
         }
 
