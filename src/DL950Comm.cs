@@ -801,10 +801,11 @@ namespace MelviRix.Osci
             else if (func == CalibProperty.ExtRange)
             {
                 int val = 0;
-                // The character before the last one decides the unit: "m" drops two trailing
-                // characters, and otherwise one character is dropped and the result is multiplied
-                // by 1000. Indexes use the length before "EXT" is removed.
-                if (value.Replace("EXT", "").Substring(value.Length - 2, 1) == "m")
+                // "EXT" is removed first. The character before the last one decides the unit: "m"
+                // drops two trailing characters, and otherwise one character is dropped and the
+                // result is multiplied by 1000.
+                value = value.Replace("EXT", "");
+                if (value.Substring(value.Length - 2, 1) == "m")
                 {
                     val = Convert.ToInt32(value.Substring(0, value.Length - 2));
                 }

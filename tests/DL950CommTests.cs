@@ -222,7 +222,7 @@ namespace MelviRix.Osci.Tests
 
             List<CalibChannelSet> cmds = new List<CalibChannelSet> {
                 new CalibChannelSet { ChIndex = 1, CmdType = CalibProperty.Range, Value = "500mV" },
-                new CalibChannelSet { ChIndex = 2, CmdType = CalibProperty.ExtRange, Value = "5V" },
+                new CalibChannelSet { ChIndex = 2, CmdType = CalibProperty.ExtRange, Value = "EXT5V" },
                 new CalibChannelSet { ChIndex = 1, CmdType = CalibProperty.ExtRatio, Value = "100" },
                 new CalibChannelSet { ChIndex = 1, CmdType = CalibProperty.BWidth, Value = "40000" },
             };
