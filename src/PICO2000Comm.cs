@@ -295,7 +295,7 @@ namespace MelviRix.Osci
                     && (AckPacketType)packetType == AckPacketType.PACKETTYPE_GET_DEV_STATUS_ACK)
                 {
                     DevSts devSts = null;
-                    if (ParseJsonResultPacket<DevSts>(packetData, out devSts))
+                    if (ParseJsonResultPacket<DevSts>(packetData, out devSts) && devSts != null)
                     {
                         isRunning = devSts.IsOpened && devSts.IsAcqStarted;
                     }
@@ -331,9 +331,9 @@ namespace MelviRix.Osci
 
             bool ret = false;
 
-            // An existing connection is reused; a failed connect leaves it null, and every later
-            // step then silently does nothing and Open returns false.
-            if (_commConnection == null)
+            // A live connection is reused; a failed connect leaves it null, and every later step
+            // then silently does nothing and Open returns false.
+            if (_commConnection == null || !_commConnection.IsConnected())
             {
                 _commConnection = new SimplenessComm.CommConnection();
 

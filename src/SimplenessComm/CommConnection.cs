@@ -95,10 +95,11 @@ namespace MelviRix.Osci.SimplenessComm
                     LogWriter.Instance.WriteToLog(e);
                 }
 
-                // A failed attempt drops the unconnected socket, so Close and IsConnected see a
-                // consistent "not connected" state.
+                // A failed attempt closes and drops the unconnected socket, so Close and
+                // IsConnected see a consistent "not connected" state.
                 if (!_isConnected)
                 {
+                    _socket.Close();
                     _socket = null;
                 }
             }
@@ -225,7 +226,8 @@ namespace MelviRix.Osci.SimplenessComm
       PacketFiller packetFiller = new PacketFiller();
 
       // 从网络一段一段的接收还未封包的数据，并对数据封包
-      while (!packetFiller.IsCompleted())
+      // Nothing is read while disconnected, as after a format error has closed the connection.
+      while (this.IsConnected() && !packetFiller.IsCompleted())
       {
         // Each pass asks for exactly one section: first the 10-byte header, then the payload
         // length it declares, then the 2-byte tail.

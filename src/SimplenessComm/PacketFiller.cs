@@ -46,6 +46,12 @@ namespace MelviRix.Osci.SimplenessComm
         if (ExtractPacketHeader(_header, out pktType, out dataLen))
         {
           len = dataLen;
+          // An empty payload has no data section to read, so the tail comes next.
+          if (dataLen == 0)
+          {
+            _data = new byte[0];
+            len = TailSize;
+          }
         }
         else
         {
