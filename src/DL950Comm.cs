@@ -110,9 +110,13 @@ namespace MelviRix.Osci
             {
                 // A failed or unparsable reply leaves the result at the local time taken at entry,
                 // so the caller always gets a value.
-                DateTime.TryParse(TMCTL.TMCTLComm.ExtractString(strDateResp)
+                DateTime devTime;
+                if (DateTime.TryParse(TMCTL.TMCTLComm.ExtractString(strDateResp)
                                      + " "
-                                     + TMCTL.TMCTLComm.ExtractString(strTimeResp), out ret);
+                                     + TMCTL.TMCTLComm.ExtractString(strTimeResp), out devTime))
+                {
+                    ret = devTime;
+                }
             }            
 
             return ret;
@@ -292,6 +296,7 @@ namespace MelviRix.Osci
             }
 
             this.Device.Channels.Clear();
+            this.Device.NotAllowedChannels.Clear();
             for (int chNo = 1; chNo <= 16 && isOK; chNo++)
             {
                 string mod = "";
@@ -340,7 +345,7 @@ namespace MelviRix.Osci
                     {
                         if(allowed){
                             OsciChannel ch = null;
-                            if (ReceiveSingleChSetting(chNo, out ch))
+                            if (mod == "M701275" ? ReceiveM701275ChSetting(chNo, out ch) : ReceiveSingleChSetting(chNo, out ch))
                             {
                                 this.Device.Channels.Add(ch);
                             }
@@ -401,7 +406,7 @@ namespace MelviRix.Osci
             if (isOK && Device.AcquisitionMode == AcquisitionModeType.Normal)
             {
                 // Pre-trigger is sent with one decimal place, so 12.34 goes out as 12.3.
-                isOK = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                isOK = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", CultureInfo.InvariantCulture));
             }
 
             return isOK;
@@ -482,7 +487,7 @@ namespace MelviRix.Osci
                     // same as &&.
                     if (isOK & isReadDevSampleRate)
                     {
-                        isOK = comm.Send(":timebase:srate " + srate.ToString());
+                        isOK = comm.Send(":timebase:srate " + srate.ToString(CultureInfo.InvariantCulture));
                     }
                     if (isOK)
                     {
@@ -615,7 +620,7 @@ namespace MelviRix.Osci
                 // six digits, so "5000" becomes "005000", matching ffffff (microseconds).
                 if (split.Count == 8)
                 {
-                    split.Remove(split.Last());
+                    split.RemoveAt(split.Count - 1);
                 }
                 if (split.Count >= 7)
                 {
@@ -662,9 +667,8 @@ namespace MelviRix.Osci
                     int chMax = Device.Channels.Count;
 
                     // The block is split into equal slices, one per known channel. Each slice is a
-                    // 32-byte header followed by the body. With no channels, chMax is 0 and this
-                    // line divides by zero.
-                    int perSize = allbytes.Length / chMax;
+                    // 32-byte header followed by the body. With no channels there is no slice.
+                    int perSize = chMax > 0 ? allbytes.Length / chMax : 0;
                     // A slice of 32 bytes or less holds no body, so nothing is stored and the
                     // latch count is not advanced.
                     if (perSize - 32 > 0)
@@ -738,7 +742,7 @@ namespace MelviRix.Osci
                 double div = CalcDiv(ch.Range);
                 if (div > 0)
                 {
-                    retOK = comm.Send(pfx + "vdiv " + div.ToString("F3"));
+                    retOK = comm.Send(pfx + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             return retOK;
@@ -795,7 +799,7 @@ namespace MelviRix.Osci
 
                 if (div > 0)
                 {
-                    retOK = calibComm.Send(chPrefix + "vdiv " + div.ToString("F3"));
+                    retOK = calibComm.Send(chPrefix + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ExtRange)
@@ -819,7 +823,7 @@ namespace MelviRix.Osci
 
                 if (div > 0)
                 {
-                    retOK = calibComm.Send(chPrefix + "vdiv " + div.ToString("F3"));
+                    retOK = calibComm.Send(chPrefix + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             else if (func == CalibProperty.ExtRatio)
@@ -838,7 +842,7 @@ namespace MelviRix.Osci
 
                 if(retOK)
                 {
-                    retOK = calibComm.Send(chPrefix + "LScale:AValue " + (1000d / val));
+                    retOK = calibComm.Send(chPrefix + "LScale:AValue " + (1000d / val).ToString(CultureInfo.InvariantCulture));
                 }
 
             }
@@ -1414,7 +1418,7 @@ namespace MelviRix.Osci
                 double div = CalcDiv(ch.Range);
                 if (div > 0)
                 {
-                    isOK = comm.Send(msgPrefix + "vdiv " + div.ToString("F3"));
+                    isOK = comm.Send(msgPrefix + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
                 }
             }
             if (isOK)
@@ -1430,11 +1434,11 @@ namespace MelviRix.Osci
             }
             if (isOK && ch.ABModeOn)
             {
-                isOK = comm.Send(msgPrefix + "LScale:AValue " + ch.A.ToString("F3"));
+                isOK = comm.Send(msgPrefix + "LScale:AValue " + ch.A.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (isOK && ch.ABModeOn)
             {
-                isOK = comm.Send(msgPrefix + "LScale:BValue " + ch.B.ToString("F3"));
+                isOK = comm.Send(msgPrefix + "LScale:BValue " + ch.B.ToString("F3", CultureInfo.InvariantCulture));
             }
             if (isOK && ch.ABModeOn)
             {
@@ -1452,11 +1456,11 @@ namespace MelviRix.Osci
             }
             if (isOK && Device.AcquisitionMode == AcquisitionModeType.Normal)
             {
-                isOK = comm.Send(":TRIGger:source" + pfx + "level " + ch.TriggerLevel.ToString());
+                isOK = comm.Send(":TRIGger:source" + pfx + "level " + ch.TriggerLevel.ToString(CultureInfo.InvariantCulture));
             }
             if (isOK && Device.AcquisitionMode == AcquisitionModeType.Normal)
             {
-                isOK = comm.Send(":TRIGger:source" + pfx + "width " + ch.TriggerWin.ToString());
+                isOK = comm.Send(":TRIGger:source" + pfx + "width " + ch.TriggerWin.ToString(CultureInfo.InvariantCulture));
             }
             return isOK;
         }
@@ -1570,7 +1574,7 @@ namespace MelviRix.Osci
                 // Bandwidth is held as the device value times 1000, with 0 meaning FULL. For
                 // example "40" becomes 40000. A non-numeric reply other than FULL throws
                 // FormatException.
-                ret = (int)(Convert.ToDouble(strBWidth) * 1000);
+                ret = (int)(Convert.ToDouble(strBWidth, CultureInfo.InvariantCulture) * 1000);
             }
 
             return ret;
@@ -1592,8 +1596,7 @@ namespace MelviRix.Osci
                 string d3 = "Hz";
 
                 // Reverses CalcBWidth and picks a unit by magnitude. 40000 gives "40Hz", 5000000
-                // gives "5kHz" and 2000000000 gives "2MHz". d2.ToString() uses the current
-                // culture, so the decimal separator can differ from '.'.
+                // gives "5kHz" and 2000000000 gives "2MHz", with '.' as the decimal separator.
                 if (d1 < 1000000)
                 {
                     d2 = d1 / 1000.0;
@@ -1609,7 +1612,7 @@ namespace MelviRix.Osci
                     d2 = d1 / 1000000000.0;
                     d3 = "MHz";
                 }
-                ret = d2.ToString() + d3;
+                ret = d2.ToString(CultureInfo.InvariantCulture) + d3;
             }
             return ret;
         }

@@ -2,6 +2,7 @@ using MelviRix.TMCTL;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 
 namespace MelviRix.Osci
@@ -64,6 +65,10 @@ namespace MelviRix.Osci
                     }
                     return ret1;
                 });
+                if (!ret)
+                {
+                    _comm = null;
+                }
             }
             return ret;
         }
@@ -100,7 +105,7 @@ namespace MelviRix.Osci
 
         public bool SetTriggerPosition(double percent)
         {
-            return _comm.Send(":TRIGGER:POSITION " + percent.ToString("F1"));
+            return _comm.Send(":TRIGGER:POSITION " + percent.ToString("F1", CultureInfo.InvariantCulture));
         }
 
         public bool SetChRange(string ch, RangeType range)
@@ -112,7 +117,7 @@ namespace MelviRix.Osci
             double div = CalcDiv(range);
             if (div > 0)
             {
-                ret = _comm.Send(prefix + "vdiv " + div.ToString("F3"));
+                ret = _comm.Send(prefix + "vdiv " + div.ToString("F3", CultureInfo.InvariantCulture));
             }
             return ret;
         }
@@ -120,9 +125,9 @@ namespace MelviRix.Osci
         public bool SetChTrigger(string ch, double level)
         {
             String prefix = GetChParam(ch);
-            // The level is formatted with the current culture's ToString, unlike the fixed "F"
-            // formats used by the other commands.
-            return _comm.Send(":TRIGger:source" + prefix + "level " + level.ToString());
+            // The level is sent in its shortest form, unlike the fixed "F" formats used by the
+            // other commands.
+            return _comm.Send(":TRIGger:source" + prefix + "level " + level.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool SetSampleRate(long sampleRate, long recordLength = 1000000)
@@ -453,8 +458,8 @@ namespace MelviRix.Osci
                     ret = _comm.ReceiveBlockData(ref data, 1);
                 }
 
-                // Nothing is written when the reply is empty. A file write error is only printed
-                // to the console.
+                // Nothing is written when the reply is empty. A file write error is printed to the
+                // console and returns false.
                 if (ret && data != null && data.Length > 0)
                 {
                     try
@@ -465,6 +470,7 @@ namespace MelviRix.Osci
                     catch (System.Exception e)
                     {
                         Console.WriteLine(e);
+                        ret = false;
                     }
                 }
             }

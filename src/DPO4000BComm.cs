@@ -2,6 +2,7 @@ using MelviRix.TMCTL;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 
 namespace MelviRix.Osci
@@ -33,6 +34,10 @@ namespace MelviRix.Osci
                 {
                     return modelStr.StartsWith("DPO4054B");
                 });
+                if (!ret)
+                {
+                    _comm = null;
+                }
             }
             return ret;
         }
@@ -69,7 +74,7 @@ namespace MelviRix.Osci
 
         public bool SetTriggerPosition(double percent)
         {
-            return _comm.Send("HORizontal:POSition " + percent.ToString("F1"));
+            return _comm.Send("HORizontal:POSition " + percent.ToString("F1", CultureInfo.InvariantCulture));
         }
 
         public bool SetChRange(string ch, RangeType range)
@@ -77,7 +82,7 @@ namespace MelviRix.Osci
             // On this model RangeType is divided by 1000, not by 10000 as in DLMComm. For example,
             // 500 becomes 0.500.
             double val = (int)range / 1000.0;
-            return _comm.Send(ch + ":SCALE " + val.ToString("F3"));
+            return _comm.Send(ch + ":SCALE " + val.ToString("F3", CultureInfo.InvariantCulture));
         }
 
         public bool SetChTrigger(string ch, double level)
@@ -86,17 +91,18 @@ namespace MelviRix.Osci
             bool ret1 = _comm.Send("TRIGGER:A:EDGE:SOURCE " + ch);
             if (ret1)
             {
-                return _comm.Send("TRIGger:A:LEVel:" + ch + " " + level.ToString("F1"));
+                return _comm.Send("TRIGger:A:LEVel:" + ch + " " + level.ToString("F1", CultureInfo.InvariantCulture));
             }
             return ret1;
         }
 
         public bool SetSampleRate(long sampleRate, long recordLength = 1000000)
         {
-            // Sends the period of one sample as the horizontal scale. For example, 1e6 gives
-            // 1E-06. recordLength is not used on this model.
-            double rate = 1.0 / sampleRate;
-            return _comm.Send("HORizontal:SCAle " + rate.ToString());
+            // Sets the record length, then the horizontal scale that spreads it over the 10
+            // divisions at sampleRate. For example, 1e6 points at 1e6 S/s give 0.1 s/div.
+            double rate = recordLength / (10.0 * sampleRate);
+            return _comm.Send("HORizontal:RECOrdlength " + recordLength) &&
+                _comm.Send("HORizontal:SCAle " + rate.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool StartSingleAcq()
@@ -229,9 +235,14 @@ namespace MelviRix.Osci
             bool ret = SelectWaveformSlice(ch, 0, 1);
             if (ret)
             {
+                // A value is (level - YOFf) * YMUlt + YZEro, so the offset in levels is folded into
+                // offset.
+                double levelOffset = 0;
                 ret = ToggleHeaderOnOff(false) &&
                 _comm.QueryValue<double>(":WFMOutpre:YZEro?", double.TryParse, ref offset) &&
-                _comm.QueryValue<double>(":WFMOutpre:YMUlt?", double.TryParse, ref scale);
+                _comm.QueryValue<double>(":WFMOutpre:YMUlt?", double.TryParse, ref scale) &&
+                _comm.QueryValue<double>(":WFMOutpre:YOFf?", double.TryParse, ref levelOffset);
+                offset -= levelOffset * scale;
             }
             return ret;
         }

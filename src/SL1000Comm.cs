@@ -107,10 +107,13 @@ namespace MelviRix.Osci
 
             if (bRet)
             {
-                // If either string is missing or fails to parse, TryParse leaves dt at
-                // DateTime.MinValue, not the local time set above. The local time is returned only
-                // when a send or receive fails.
-                DateTime.TryParse(TMCTLComm.ExtractString(recvbuf1) + " " + TMCTLComm.ExtractString(recvbuf2), out dt);
+                // If either string is missing or fails to parse, dt keeps the local time set above,
+                // as when a send or receive fails.
+                DateTime devTime;
+                if (DateTime.TryParse(TMCTLComm.ExtractString(recvbuf1) + " " + TMCTLComm.ExtractString(recvbuf2), out devTime))
+                {
+                    dt = devTime;
+                }
             }
 
             return dt;
@@ -425,8 +428,7 @@ namespace MelviRix.Osci
 
         /// <summary>
         /// Same as ReceiveSetting, except that present modules not listed in allowedModel go to
-        /// NotAllowedChannels with only ChNo and Module set. NotAllowedChannels is not cleared
-        /// here, so repeated calls append to it again.
+        /// NotAllowedChannels with only ChNo and Module set. Both lists are rebuilt on each call.
         /// </summary>
         public bool ReceiveSetting(string[] allowedModel)
         {
@@ -472,6 +474,7 @@ namespace MelviRix.Osci
 
             //Channel info clear
             Device.Channels.Clear();
+            Device.NotAllowedChannels.Clear();
 
             for (int ch = 1; ch <= 16 && bRet; ch++)
             {
@@ -727,7 +730,7 @@ namespace MelviRix.Osci
 
 
             if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
-                bRet = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1"));
+                bRet = comm.Send(":TRIGGER:POSITION " + Device.PreTrigger.ToString("F1", CultureInfo.InvariantCulture));
 
             return bRet;
         }
@@ -775,7 +778,7 @@ namespace MelviRix.Osci
                 if (bRet)
                 {
                     Double dDiv = CalcDiv(ch.Range, ch.Probe);
-                    bRet = comm.Send(chnoStr + "vdiv " + dDiv.ToString("F3"));
+                    bRet = comm.Send(chnoStr + "vdiv " + dDiv.ToString("F3", CultureInfo.InvariantCulture));
                 }
 
 
@@ -793,10 +796,10 @@ namespace MelviRix.Osci
                 }
 
                 if (bRet && ch.ABModeOn)
-                    bRet = comm.Send(chnoStr + "LScale:AValue " + ch.A.ToString("F3"));
+                    bRet = comm.Send(chnoStr + "LScale:AValue " + ch.A.ToString("F3", CultureInfo.InvariantCulture));
 
                 if (bRet && ch.ABModeOn)
-                    bRet = comm.Send(chnoStr + "LScale:BValue " + ch.B.ToString("F3"));
+                    bRet = comm.Send(chnoStr + "LScale:BValue " + ch.B.ToString("F3", CultureInfo.InvariantCulture));
 
                 if (bRet && ch.ABModeOn)
                     bRet = comm.Send(chnoStr + "LScale:Unit \"" + (ch.Unit ?? "").Replace("\"", "") + "\"");
@@ -813,11 +816,11 @@ namespace MelviRix.Osci
 
                 //Trigger level
                 if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
-                    bRet = comm.Send(":TRIGger:source" + chnoStr + "level " + ch.TriggerLevel.ToString());
+                    bRet = comm.Send(":TRIGger:source" + chnoStr + "level " + ch.TriggerLevel.ToString(CultureInfo.InvariantCulture));
 
                 //Trigger win
                 if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
-                    bRet = comm.Send(":TRIGger:source" + chnoStr + "width " + ch.TriggerWin.ToString());
+                    bRet = comm.Send(":TRIGger:source" + chnoStr + "width " + ch.TriggerWin.ToString(CultureInfo.InvariantCulture));
 
             }
 
@@ -1050,13 +1053,13 @@ namespace MelviRix.Osci
 
             bool bRet = false;
 
-            // The results of SendChCmd are discarded. bRet is never set, so only index 0 is sent
-            // and the method always returns false.
+            // Commands stop at the first failure. SendChCmd sends nothing on this model and
+            // returns false, so only index 0 is tried and the method returns false.
             for (int i = 0; i < cmdList.Count; i++)
             {
                 if (i == 0 || bRet)
                 {
-                    SendChCmd(cmdList[i].ChIndex, cmdList[i].CmdType, cmdList[i].Value);
+                    bRet = SendChCmd(cmdList[i].ChIndex, cmdList[i].CmdType, cmdList[i].Value);
                 }
             }
 
@@ -1130,10 +1133,9 @@ namespace MelviRix.Osci
                 }
                 else
                 {
-                    // In AND mode, a channel counts as set unless its condition is Nothing. The
-                    // value AndTriggerType.Off, which ReceiveSetting uses as its default,
-                    // therefore counts as set.
-                    bRet = (Device.Channels[i].AndTrigger != AndTriggerType.Nothing);
+                    // In AND mode, a channel counts as set unless its condition is Nothing or Off,
+                    // the default that ReceiveSetting uses.
+                    bRet = (Device.Channels[i].AndTrigger != AndTriggerType.Nothing && Device.Channels[i].AndTrigger != AndTriggerType.Off);
                 }
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -78,6 +79,9 @@ namespace MelviRix.Osci.Tests
             Assert.True(dev.ReceiveSetting(new[] { "M720254", "M720211" }));
             Assert.Equal(new[] { "1.1", "1.2", "2.0" }, d.Channels.Select(c => c.ChNo + "." + c.SubChNo));
             Assert.Equal(new[] { "M720281", "M701275" }, d.NotAllowedChannels.Select(c => c.Module));
+            Assert.True(dev.ReceiveSetting(new[] { "M701275" }));
+            Assert.Equivalent(shortRead, d.Channels.Single(), true);
+            Assert.Equal(new[] { "M720254", "M720254", "M720211", "M720281" }, d.NotAllowedChannels.Select(c => c.Module));
             dev.Close();
         }
 
@@ -94,6 +98,8 @@ namespace MelviRix.Osci.Tests
         [Fact]
         public void SendSetting_WritesWhatReadsBack()
         {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             DL950Comm dev = OpenDevice();
             Assert.True(dev.ReceiveSetting());
             dev.Device.SampleRate = 20000;
@@ -109,9 +115,12 @@ namespace MelviRix.Osci.Tests
             Assert.Equal("Main", dev.Device.Channels[2].ChLabel);
             Assert.Equal(RangeType.SV_10V, dev.Device.Channels[2].Range);
             Assert.Equal(RangeType.SV_500MV, dev.Device.Channels[3].Range);
+            Assert.Equal(1.5, dev.Device.Channels[0].Scale);
+            Assert.Equal("1.000", Query(dev, ":CHANnel2:VDIV?"));
             Assert.Equal("OFF", Query(dev, ":ACQuire:RTOut:MODE?"));
             Assert.Equal("ONSTart", Query(dev, ":TRIGger:MODE?"));
             dev.Close();
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]
@@ -146,6 +155,9 @@ namespace MelviRix.Osci.Tests
             DateTime start;
             Assert.True(dev.GetAcqStartTime(out start));
             Assert.InRange(start, DateTime.Now.AddSeconds(-5), DateTime.Now);
+            Assert.True(dev.TestSendCommand(":CONTrol:FREE:STIMe 2026,12,13,0,5,3,5000,0"));
+            Assert.True(dev.GetAcqStartTime(out start));
+            Assert.Equal(new DateTime(2026, 12, 13, 0, 5, 3, 5), start);
 
             Assert.True(dev.StopAcq());
             Assert.True(dev.GetDevStatus(out isAcq, out isRec));
@@ -183,6 +195,14 @@ namespace MelviRix.Osci.Tests
             Assert.True(dev.ExecLatch());
             Assert.True(dev.GetLatchCount(out count, out reachEnd));
             Assert.Equal(2, count);
+            dev.StopAcq();
+            dev.Close();
+
+            dev = OpenDevice();
+            Assert.True(dev.StartAcq());
+            Assert.True(dev.ExecLatch());
+            Assert.True(dev.GetLatchCount(out count, out reachEnd));
+            Assert.Equal(0, count);
             dev.StopAcq();
             dev.Close();
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -19,15 +20,18 @@ namespace MelviRix.Osci.Tests
         [Fact]
         public void Open_AcceptsDLMAndDLModelsAndRefusesOthers()
         {
-            DLMComm dev = OpenDevice();
+            DLMComm dev = new DLMComm();
+            Assert.False(dev.Open(Stands.Instrument("SL1000")));
+            Assert.True(dev.Open(Stands.Instrument("DLM")));
             dev.Close();
             OpenDevice("DL950").Close();
-            Assert.False(new DLMComm().Open(Stands.Instrument("SL1000")));
         }
 
         [Fact]
         public void Settings_AreSentAndDLModelsSendTheRecordLengthFirst()
         {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             DLMComm dev = OpenDevice();
             Assert.True(dev.SetTriggereMode());
             Assert.Equal("Simple", Query(dev, ":TRIGger:TYPE?"));
@@ -48,6 +52,7 @@ namespace MelviRix.Osci.Tests
             Assert.True(dl.SetChRange("CH1_2", RangeType.SV_1V));
             Assert.Equal("0.100", Query(dl, ":CHANnel1:SCHannel2:VDIV?"));
             dl.Close();
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]
@@ -140,6 +145,7 @@ namespace MelviRix.Osci.Tests
             Assert.True(dev.GetDeviceImage(path));
             Assert.Equal("BM", File.ReadAllText(path).Substring(0, 2));
             File.Delete(path);
+            Assert.False(dev.GetDeviceImage(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "screen.bmp")));
             dev.Close();
         }
 

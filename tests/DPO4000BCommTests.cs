@@ -18,8 +18,10 @@ namespace MelviRix.Osci.Tests
         [Fact]
         public void Open_AcceptsTheDPO4054BOnly()
         {
-            OpenDevice().Close();
-            Assert.False(new DPO4000BComm().Open(Stands.Instrument("DLM")));
+            DPO4000BComm dev = new DPO4000BComm();
+            Assert.False(dev.Open(Stands.Instrument("DLM")));
+            Assert.True(dev.Open(Stands.Instrument("DPO4054B")));
+            dev.Close();
         }
 
         [Fact]
@@ -36,7 +38,8 @@ namespace MelviRix.Osci.Tests
             Assert.Equal("CH2", Query(dev, "TRIGger:A:EDGE:SOUrce?"));
             Assert.Equal("1.2", Query(dev, "TRIGger:A:LEVel:CH2?"));
             Assert.True(dev.SetSampleRate(1000000));
-            Assert.Equal(1E-06, double.Parse(Query(dev, "HORizontal:SCAle?")));
+            Assert.Equal("1000000", Query(dev, "HORizontal:RECOrdlength?"));
+            Assert.Equal("0.1", Query(dev, "HORizontal:SCAle?"));
             dev.Close();
         }
 
@@ -101,6 +104,9 @@ namespace MelviRix.Osci.Tests
             Assert.True(dev.GetWaveformYAxisParam("CH2", out offset, out scale));
             Assert.Equal(0.25, offset);
             Assert.Equal(0.0001, scale);
+            Assert.True(dev.TestSendCommand("WFMOutpre:YOFf 100"));
+            Assert.True(dev.GetWaveformData("CH2", 0, 100, out values));
+            Assert.Equal(shorts.Select(s => Math.Round((s - 100) * 0.0001 + 0.25, 9)), values.Select(v => Math.Round(v, 9)));
             Assert.True(dev.GetWaveformYAxisUnit("CH2", out unit));
             Assert.Equal("V", unit);
             dev.Close();

@@ -62,6 +62,7 @@ namespace MelviRix.Osci.Tests
             Assert.Equal(CouplingMode.AC, d.Channels[1].Coupling);
 
             Assert.True(dev.ReceiveSetting(new[] { "M720210" }));
+            Assert.True(dev.ReceiveSetting(new[] { "M720210" }));
             Assert.Equal(new[] { 1 }, d.Channels.Select(c => c.ChNo));
             Assert.Equal(new[] { 2, 3 }, d.NotAllowedChannels.Select(c => c.ChNo));
             dev.Close();
@@ -76,7 +77,9 @@ namespace MelviRix.Osci.Tests
             dev.Device.Channels[1].ChLabel = "Main";
             dev.Device.Channels[1].Range = RangeType.SV_10V;
             dev.Device.Channels[1].Visible = true;
+            dev.Device.LogicType = MultiLogicType.A2D04B2D04;
             Assert.True(dev.SendSetting());
+            Assert.Equal("ONSTart", Query(dev, ":TRIGger:MODE?"));
 
             Assert.True(dev.ReceiveSetting());
             Assert.Equal(80000, dev.Device.RecordTime);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -145,13 +146,17 @@ namespace MelviRix.TMCTL
         }
 
         /// <summary>
-        /// value is changed only when the reply parses.
+        /// value is changed only when the reply parses. The reply is parsed under the invariant
+        /// culture, as instruments write numbers with '.' whatever the PC's culture.
         /// </summary>
         public bool QueryValue<T>(string cmd, TryParseHandler<T> parse, ref T value)
         {
             string reply;
             T parsed = default(T);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             bool ret = QueryValue(cmd, out reply) && parse(reply, out parsed);
+            CultureInfo.CurrentCulture = culture;
             if (ret)
             {
                 value = parsed;

@@ -20,7 +20,6 @@ namespace MelviRix.Stubs.Instrument
         private readonly Stopwatch _acqClock = new Stopwatch();
         private long _baseCount = 0;
         private bool _recording = false;
-        private DateTime? _startTime = null;
         private long _prevLatch = 0;
         private long _lastLatch = 0;
 
@@ -115,9 +114,7 @@ namespace MelviRix.Stubs.Instrument
                 case "SYSTEM:CLOCK:TIME":
                     return Line("\"" + DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + "\"");
                 case "CONTROL:FREE:STIME":
-                    return Line(_startTime.HasValue
-                        ? _startTime.Value.ToString("yyyy,M,d,H,m,s,ffffff", CultureInfo.InvariantCulture)
-                        : "1970,1,1,0,0,0,0,0");
+                    return Line(_values.ContainsKey(key) ? Get(key) : "1970,1,1,0,0,0,0,0");
                 case "CONTROL:FREE:LCOUNT":
                     return Line(_lastLatch.ToString());
                 case "DATA:FRAW":
@@ -204,7 +201,7 @@ namespace MelviRix.Stubs.Instrument
         /// </summary>
         private void StartAcq()
         {
-            _startTime = DateTime.Now;
+            _values["CONTROL:FREE:STIME"] = DateTime.Now.ToString("yyyy,M,d,H,m,s,ffffff", CultureInfo.InvariantCulture);
             _prevLatch = 0;
             _lastLatch = 0;
             _acqClock.Reset();
@@ -302,7 +299,7 @@ namespace MelviRix.Stubs.Instrument
             }
             return string.Join(";", header, WaveformId(), Get("HORIZONTAL:RECORDLENGTH"), "Y", "LINEAR",
                 Get("WFMOUTPRE:XUNIT"), Get("WFMOUTPRE:XINCR"), Get("WFMOUTPRE:XZERO"), "0",
-                Get("WFMOUTPRE:YUNIT"), Get("WFMOUTPRE:YMULT"), "0", Get("WFMOUTPRE:YZERO"));
+                Get("WFMOUTPRE:YUNIT"), Get("WFMOUTPRE:YMULT"), Get("WFMOUTPRE:YOFF"), Get("WFMOUTPRE:YZERO"));
         }
 
         private string WaveformId()
