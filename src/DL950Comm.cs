@@ -187,7 +187,7 @@ namespace MelviRix.Osci
             }
 
             double tmpRecTime = 1;
-            if (isOK && comm.QueryValue(":acquire:rlength?", (double.TryParse), ref tmpRecTime))
+            if (isOK && comm.QueryValue(":acquire:rlength?", double.TryParse, ref tmpRecTime))
             {
                 this.Device.RecordTime = (long)tmpRecTime;
             }
@@ -196,7 +196,7 @@ namespace MelviRix.Osci
                 isOK = false;
             }
             double tmpSampleRate = 1;
-            if (isOK && comm.QueryValue(":timebase:srate?", (double.TryParse), ref tmpSampleRate))
+            if (isOK && comm.QueryValue(":timebase:srate?", double.TryParse, ref tmpSampleRate))
             {
                 this.Device.SampleRate = (long)tmpSampleRate;
             }
@@ -206,7 +206,7 @@ namespace MelviRix.Osci
             }
 
             double tmpPreTrigger = 10;
-            if (isOK && comm.QueryValue(":TRIGGER:POSITION?", (double.TryParse), ref tmpPreTrigger))
+            if (isOK && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref tmpPreTrigger))
             {
                 this.Device.PreTrigger = tmpPreTrigger;
             }
@@ -271,7 +271,7 @@ namespace MelviRix.Osci
             }
 
             double tmpRecTime = 1;
-            if (isOK && comm.QueryValue(":acquire:rlength?", (double.TryParse), ref tmpRecTime))
+            if (isOK && comm.QueryValue(":acquire:rlength?", double.TryParse, ref tmpRecTime))
             {
                 this.Device.RecordTime = (long)tmpRecTime;
             }
@@ -280,7 +280,7 @@ namespace MelviRix.Osci
                 isOK = false;
             }
             double tmpSampleRate = 1;
-            if (isOK && comm.QueryValue(":timebase:srate?", (double.TryParse), ref tmpSampleRate))
+            if (isOK && comm.QueryValue(":timebase:srate?", double.TryParse, ref tmpSampleRate))
             {
                 this.Device.SampleRate = (long)tmpSampleRate;
             }
@@ -290,7 +290,7 @@ namespace MelviRix.Osci
             }
 
             double tmpPreTrigger = 10;
-            if (isOK && comm.QueryValue(":TRIGGER:POSITION?", (double.TryParse), ref tmpPreTrigger))
+            if (isOK && comm.QueryValue(":TRIGGER:POSITION?", double.TryParse, ref tmpPreTrigger))
             {
                 this.Device.PreTrigger = tmpPreTrigger;
             }
@@ -483,9 +483,7 @@ namespace MelviRix.Osci
                         isOK = comm.Send(":ACQuire:MMODE FREErun");
                     }
 
-                    // Non-short-circuit &, but both operands are plain bools, so the result is the
-                    // same as &&.
-                    if (isOK & isReadDevSampleRate)
+                    if (isOK && isReadDevSampleRate)
                     {
                         isOK = comm.Send(":timebase:srate " + srate.ToString(CultureInfo.InvariantCulture));
                     }
@@ -614,7 +612,7 @@ namespace MelviRix.Osci
             }
             else
             {
-                List<string> split = rest.Split(',').ToList<string>();
+                List<string> split = rest.Split(',').ToList();
 
                 // An eight-field reply drops its last field. The seventh field is left-padded to
                 // six digits, so "5000" becomes "005000", matching ffffff (microseconds).
@@ -624,8 +622,7 @@ namespace MelviRix.Osci
                 }
                 if (split.Count >= 7)
                 {
-                    var frac = split[6].PadLeft(6, '0');
-                    split[6] = frac;
+                    split[6] = split[6].PadLeft(6, '0');
                 }
 
                 // The reply is rejoined and parsed exactly as
@@ -985,7 +982,7 @@ namespace MelviRix.Osci
             if (isOK)
             {
                 double tmpRange = 1;
-                isOK = comm.QueryValue<double>(msgPrefix + "vdiv?", (double.TryParse), ref tmpRange);
+                isOK = comm.QueryValue<double>(msgPrefix + "vdiv?", double.TryParse, ref tmpRange);
                 if (isOK)
                 {
                     ch.Range = CalcRange(tmpRange);
@@ -1179,7 +1176,7 @@ namespace MelviRix.Osci
                 if (isOK)
                 {
                     double tmpRange = 1;
-                    isOK = comm.QueryValue<double>(pfx + "vdiv?", (double.TryParse), ref tmpRange);
+                    isOK = comm.QueryValue<double>(pfx + "vdiv?", double.TryParse, ref tmpRange);
                     if (isOK)
                     {
                         ch.Range = CalcRange(tmpRange);
@@ -1474,11 +1471,11 @@ namespace MelviRix.Osci
             {
                 ret = ((int)probe).ToString();
             }
-            else if ((int)probe == -1)
+            else if (probe == ProbeType.X1)
             {
                 ret = "C1";
             }
-            else if ((int)probe == -10)
+            else if (probe == ProbeType.X10)
             {
                 ret = "C10";
             }
@@ -1580,39 +1577,37 @@ namespace MelviRix.Osci
             return ret;
         }
 
-        private string CMakeBWidth(int BWidth)
+        private string CMakeBWidth(int bWidth)
         {
             string ret = "FULL";
 
-            if (BWidth == 0)
+            if (bWidth == 0)
             {
                 ret = "FULL";
             }
             else
             {
-                int d1 = BWidth;
-
-                double d2 = 0.0;
-                string d3 = "Hz";
+                double value = 0.0;
+                string unit = "Hz";
 
                 // Reverses CalcBWidth and picks a unit by magnitude. 40000 gives "40Hz", 5000000
                 // gives "5kHz" and 2000000000 gives "2MHz", with '.' as the decimal separator.
-                if (d1 < 1000000)
+                if (bWidth < 1000000)
                 {
-                    d2 = d1 / 1000.0;
-                    d3 = "Hz";
+                    value = bWidth / 1000.0;
+                    unit = "Hz";
                 }
-                else if (d1 >= 1000000 && d1 < 1000000000)
+                else if (bWidth >= 1000000 && bWidth < 1000000000)
                 {
-                    d2 = d1 / 1000000.0;
-                    d3 = "kHz";
+                    value = bWidth / 1000000.0;
+                    unit = "kHz";
                 }
-                else if (d1 >= 1000000000)
+                else if (bWidth >= 1000000000)
                 {
-                    d2 = d1 / 1000000000.0;
-                    d3 = "MHz";
+                    value = bWidth / 1000000000.0;
+                    unit = "MHz";
                 }
-                ret = d2.ToString(CultureInfo.InvariantCulture) + d3;
+                ret = value.ToString(CultureInfo.InvariantCulture) + unit;
             }
             return ret;
         }
