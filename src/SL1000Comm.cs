@@ -230,9 +230,9 @@ namespace MelviRix.Osci
             for (int ch = 1; ch <= 16 && bRet; ch++)
             {
                 string recvBuf = "";
-                string str = string.Format(":channel{0}:", ch);
+                string pfx = string.Format(":channel{0}:", ch);
 
-                bRet = comm.QueryValue(str + "module?", out recvBuf);
+                bRet = comm.QueryValue(pfx + "module?", out recvBuf);
                 // Slots that report NOMODULE are skipped entirely, so ChNo values in Channels can
                 // have gaps.
                 if (bRet && recvBuf != "NOMODULE")//CH exist
@@ -242,7 +242,7 @@ namespace MelviRix.Osci
                     newOsciCh.Module = recvBuf;
 
 
-                    bRet = comm.QueryValue(str + "label?", out recvBuf);
+                    bRet = comm.QueryValue(pfx + "label?", out recvBuf);
                     if (bRet)
                     {
                         newOsciCh.ChLabel = TMCTLComm.ExtractString(recvBuf);
@@ -252,7 +252,7 @@ namespace MelviRix.Osci
                     if (bRet)
                     {
                         int nDisp = 1;
-                        bRet = comm.QueryValue(str + "display?", int.TryParse, ref nDisp);
+                        bRet = comm.QueryValue(pfx + "display?", int.TryParse, ref nDisp);
                         if (bRet)
                         {
                             newOsciCh.Visible = (nDisp == 1);
@@ -262,18 +262,18 @@ namespace MelviRix.Osci
                     //ch coupling
                     if (bRet)
                     {
-                        CouplingMode modelType = CouplingMode.DC1M;
-                        bRet = comm.QueryValue(str + "coupling?", Enum.TryParse<CouplingMode>, ref modelType);
+                        CouplingMode coupling = CouplingMode.DC1M;
+                        bRet = comm.QueryValue(pfx + "coupling?", Enum.TryParse<CouplingMode>, ref coupling);
                         if (bRet)
                         {
-                            newOsciCh.Coupling = modelType;
+                            newOsciCh.Coupling = coupling;
                         }
                     }
 
                     //ch Probe
                     if (bRet)
                     {
-                        bRet = comm.QueryValue(str + "probe?", out recvBuf);
+                        bRet = comm.QueryValue(pfx + "probe?", out recvBuf);
                         if (bRet)
                         {
                             newOsciCh.Probe = ConvertParamToProbe(recvBuf);
@@ -285,7 +285,7 @@ namespace MelviRix.Osci
                     if (bRet)
                     {
                         Double dDivRange = 1;
-                        bRet = comm.QueryValue(str + "vdiv?", double.TryParse, ref dDivRange);
+                        bRet = comm.QueryValue(pfx + "vdiv?", double.TryParse, ref dDivRange);
                         if (bRet)
                         {
                             // Range depends on Probe having been read just before.
@@ -296,7 +296,7 @@ namespace MelviRix.Osci
                     if (bRet)
                     {
                         string strAxb = "OFF";
-                        bRet = comm.QueryValue(str + "LScale:MODE?", out strAxb);
+                        bRet = comm.QueryValue(pfx + "LScale:MODE?", out strAxb);
                         if (bRet)
                         {
                             newOsciCh.ABModeOn = (strAxb == "AXB");
@@ -308,7 +308,7 @@ namespace MelviRix.Osci
                     if (bRet && newOsciCh.ABModeOn)
                     {
                         Double logicAVal = 1;
-                        bRet = comm.QueryValue(str + "LScale:AValue?", Double.TryParse, ref logicAVal);
+                        bRet = comm.QueryValue(pfx + "LScale:AValue?", Double.TryParse, ref logicAVal);
                         if (bRet)
                         {
                             newOsciCh.A = logicAVal;
@@ -318,7 +318,7 @@ namespace MelviRix.Osci
                     if (bRet && newOsciCh.ABModeOn)
                     {
                         Double logicBVal = 1;
-                        bRet = comm.QueryValue(str + "LScale:BValue?", Double.TryParse, ref logicBVal);
+                        bRet = comm.QueryValue(pfx + "LScale:BValue?", Double.TryParse, ref logicBVal);
                         if (bRet)
                         {
                             newOsciCh.B = logicBVal;
@@ -328,7 +328,7 @@ namespace MelviRix.Osci
                     if (bRet && newOsciCh.ABModeOn)
                     {
                         string logicStr = "";
-                        bRet = comm.QueryValue(str + "LScale:Unit?", out logicStr);
+                        bRet = comm.QueryValue(pfx + "LScale:Unit?", out logicStr);
                         // The unit comes back in quotes. A reply of two characters or fewer leaves
                         // Unit unset.
                         if (bRet && logicStr.Length > 2)
@@ -364,11 +364,11 @@ namespace MelviRix.Osci
                     //Trigger type
                     if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                     {
-                        MultiLogicType typeType = MultiLogicType.OR;
-                        bRet = comm.QueryValue(":TRIGger:TYPE?", Enum.TryParse<MultiLogicType>, ref typeType);
+                        MultiLogicType logicType = MultiLogicType.OR;
+                        bRet = comm.QueryValue(":TRIGger:TYPE?", Enum.TryParse<MultiLogicType>, ref logicType);
                         if (bRet)
                         {
-                            Device.LogicType = typeType;
+                            Device.LogicType = logicType;
                         }
                     }
 
@@ -376,7 +376,7 @@ namespace MelviRix.Osci
                     if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                     {
                         OrTriggerType orTrigType = OrTriggerType.Nothing;
-                        bRet = comm.QueryValue(":TRIGGER:OR" + str + "condition?", Enum.TryParse<OrTriggerType>, ref orTrigType);
+                        bRet = comm.QueryValue(":TRIGGER:OR" + pfx + "condition?", Enum.TryParse<OrTriggerType>, ref orTrigType);
                         if (bRet)
                         {
                             newOsciCh.OrTrigger = orTrigType;
@@ -387,7 +387,7 @@ namespace MelviRix.Osci
                     if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                     {
                         AndTriggerType andTrigType = AndTriggerType.Off;
-                        bRet = comm.QueryValue(":TRIGGER:AND" + str + "condition?", Enum.TryParse<AndTriggerType>, ref andTrigType);
+                        bRet = comm.QueryValue(":TRIGGER:AND" + pfx + "condition?", Enum.TryParse<AndTriggerType>, ref andTrigType);
                         if (bRet)
                         {
                             newOsciCh.AndTrigger = andTrigType;
@@ -398,7 +398,7 @@ namespace MelviRix.Osci
                     if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                     {
                         double trigLevel = 0;
-                        bRet = comm.QueryValue(":TRIGger:source" + str + "level?", double.TryParse, ref trigLevel);
+                        bRet = comm.QueryValue(":TRIGger:source" + pfx + "level?", double.TryParse, ref trigLevel);
                         if (bRet)
                         {
                             newOsciCh.TriggerLevel = trigLevel;
@@ -409,7 +409,7 @@ namespace MelviRix.Osci
                     if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                     {
                         double trigWin = 0;
-                        bRet = comm.QueryValue(":TRIGger:source" + str + "width?", double.TryParse, ref trigWin);
+                        bRet = comm.QueryValue(":TRIGger:source" + pfx + "width?", double.TryParse, ref trigWin);
                         if (bRet)
                         {
                             newOsciCh.TriggerWin = trigWin;
@@ -479,9 +479,9 @@ namespace MelviRix.Osci
             for (int ch = 1; ch <= 16 && bRet; ch++)
             {
                 string recvBuf = "";
-                string str = string.Format(":channel{0}:", ch);
+                string pfx = string.Format(":channel{0}:", ch);
 
-                bRet = comm.QueryValue(str + "module?", out recvBuf);
+                bRet = comm.QueryValue(pfx + "module?", out recvBuf);
                 if (bRet && recvBuf != "NOMODULE")//CH exist
                 {
                     bool moduleAllowed = false;
@@ -502,7 +502,7 @@ namespace MelviRix.Osci
                         newOsciCh.Module = recvBuf;
 
 
-                        bRet = comm.QueryValue(str + "label?", out recvBuf);
+                        bRet = comm.QueryValue(pfx + "label?", out recvBuf);
                         if (bRet)
                         {
                             newOsciCh.ChLabel = TMCTLComm.ExtractString(recvBuf);
@@ -512,7 +512,7 @@ namespace MelviRix.Osci
                         if (bRet)
                         {
                             int nDisp = 1;
-                            bRet = comm.QueryValue(str + "display?", int.TryParse, ref nDisp);
+                            bRet = comm.QueryValue(pfx + "display?", int.TryParse, ref nDisp);
                             if (bRet)
                             {
                                 newOsciCh.Visible = (nDisp == 1);
@@ -522,18 +522,18 @@ namespace MelviRix.Osci
                         //ch coupling
                         if (bRet)
                         {
-                            CouplingMode modelType = CouplingMode.DC1M;
-                            bRet = comm.QueryValue(str + "coupling?", Enum.TryParse<CouplingMode>, ref modelType);
+                            CouplingMode coupling = CouplingMode.DC1M;
+                            bRet = comm.QueryValue(pfx + "coupling?", Enum.TryParse<CouplingMode>, ref coupling);
                             if (bRet)
                             {
-                                newOsciCh.Coupling = modelType;
+                                newOsciCh.Coupling = coupling;
                             }
                         }
 
                         //ch Probe
                         if (bRet)
                         {
-                            bRet = comm.QueryValue(str + "probe?", out recvBuf);
+                            bRet = comm.QueryValue(pfx + "probe?", out recvBuf);
                             if (bRet)
                             {
                                 newOsciCh.Probe = ConvertParamToProbe(recvBuf);
@@ -545,7 +545,7 @@ namespace MelviRix.Osci
                         if (bRet)
                         {
                             Double dDivRange = 1;
-                            bRet = comm.QueryValue(str + "vdiv?", double.TryParse, ref dDivRange);
+                            bRet = comm.QueryValue(pfx + "vdiv?", double.TryParse, ref dDivRange);
                             if (bRet)
                             {
                                 newOsciCh.Range = CalcRange(dDivRange, newOsciCh.Probe);
@@ -555,7 +555,7 @@ namespace MelviRix.Osci
                         if (bRet)
                         {
                             string strAxb = "OFF";
-                            bRet = comm.QueryValue(str + "LScale:MODE?", out strAxb);
+                            bRet = comm.QueryValue(pfx + "LScale:MODE?", out strAxb);
                             if (bRet)
                             {
                                 newOsciCh.ABModeOn = (strAxb == "AXB");
@@ -565,7 +565,7 @@ namespace MelviRix.Osci
                         if (bRet && newOsciCh.ABModeOn)
                         {
                             Double logicAVal = 1;
-                            bRet = comm.QueryValue(str + "LScale:AValue?", Double.TryParse, ref logicAVal);
+                            bRet = comm.QueryValue(pfx + "LScale:AValue?", Double.TryParse, ref logicAVal);
                             if (bRet)
                             {
                                 newOsciCh.A = logicAVal;
@@ -575,7 +575,7 @@ namespace MelviRix.Osci
                         if (bRet && newOsciCh.ABModeOn)
                         {
                             Double logicBVal = 1;
-                            bRet = comm.QueryValue(str + "LScale:BValue?", Double.TryParse, ref logicBVal);
+                            bRet = comm.QueryValue(pfx + "LScale:BValue?", Double.TryParse, ref logicBVal);
                             if (bRet)
                             {
                                 newOsciCh.B = logicBVal;
@@ -585,7 +585,7 @@ namespace MelviRix.Osci
                         if (bRet && newOsciCh.ABModeOn)
                         {
                             string logicStr = "";
-                            bRet = comm.QueryValue(str + "LScale:Unit?", out logicStr);
+                            bRet = comm.QueryValue(pfx + "LScale:Unit?", out logicStr);
                             if (bRet && logicStr.Length > 2)
                             {
                                 newOsciCh.Unit = logicStr.Substring(1, logicStr.Length - 2); //Cut out the double quotes
@@ -619,11 +619,11 @@ namespace MelviRix.Osci
                         //Trigger type
                         if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                         {
-                            MultiLogicType typeType = MultiLogicType.OR;
-                            bRet = comm.QueryValue(":TRIGger:TYPE?", Enum.TryParse<MultiLogicType>, ref typeType);
+                            MultiLogicType logicType = MultiLogicType.OR;
+                            bRet = comm.QueryValue(":TRIGger:TYPE?", Enum.TryParse<MultiLogicType>, ref logicType);
                             if (bRet)
                             {
-                                Device.LogicType = typeType;
+                                Device.LogicType = logicType;
                             }
                         }
 
@@ -631,7 +631,7 @@ namespace MelviRix.Osci
                         if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                         {
                             OrTriggerType orTrigType = OrTriggerType.Nothing;
-                            bRet = comm.QueryValue(":TRIGGER:OR" + str + "condition?", Enum.TryParse<OrTriggerType>, ref orTrigType);
+                            bRet = comm.QueryValue(":TRIGGER:OR" + pfx + "condition?", Enum.TryParse<OrTriggerType>, ref orTrigType);
                             if (bRet)
                             {
                                 newOsciCh.OrTrigger = orTrigType;
@@ -642,7 +642,7 @@ namespace MelviRix.Osci
                         if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                         {
                             AndTriggerType andTrigType = AndTriggerType.Off;
-                            bRet = comm.QueryValue(":TRIGGER:AND" + str + "condition?", Enum.TryParse<AndTriggerType>, ref andTrigType);
+                            bRet = comm.QueryValue(":TRIGGER:AND" + pfx + "condition?", Enum.TryParse<AndTriggerType>, ref andTrigType);
                             if (bRet)
                             {
                                 newOsciCh.AndTrigger = andTrigType;
@@ -653,7 +653,7 @@ namespace MelviRix.Osci
                         if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                         {
                             double trigLevel = 0;
-                            bRet = comm.QueryValue(":TRIGger:source" + str + "level?", double.TryParse, ref trigLevel);
+                            bRet = comm.QueryValue(":TRIGger:source" + pfx + "level?", double.TryParse, ref trigLevel);
                             if (bRet)
                             {
                                 newOsciCh.TriggerLevel = trigLevel;
@@ -664,7 +664,7 @@ namespace MelviRix.Osci
                         if (bRet && Device.AcquisitionMode == AcquisitionModeType.Schedule)
                         {
                             double trigWin = 0;
-                            bRet = comm.QueryValue(":TRIGger:source" + str + "width?", double.TryParse, ref trigWin);
+                            bRet = comm.QueryValue(":TRIGger:source" + pfx + "width?", double.TryParse, ref trigWin);
                             if (bRet)
                             {
                                 newOsciCh.TriggerWin = trigWin;
