@@ -46,9 +46,9 @@ namespace MelviRix.Osci
                 // those three fields.
                 ret = _comm.Open(host, 8, delegate(string modelStr)
                 {
-                    bool ret1 = modelStr.StartsWith("710130") || modelStr.StartsWith("DLM30") || modelStr.StartsWith("DLM50") ||
+                    bool accepted = modelStr.StartsWith("710130") || modelStr.StartsWith("DLM30") || modelStr.StartsWith("DLM50") ||
                             modelStr.StartsWith("DL350") || modelStr.StartsWith("DL850") || modelStr.StartsWith("DL950");
-                    if (ret1)
+                    if (accepted)
                     {
                         deviceModel = modelStr;
                         // DL models return early so that division keeps the value 2400 and is not
@@ -58,12 +58,12 @@ namespace MelviRix.Osci
                             isDLSeries = true;
 
                             division = 2400;
-                            return ret1;
+                            return accepted;
                         }
 
                         division = 3200;
                     }
-                    return ret1;
+                    return accepted;
                 });
                 if (!ret)
                 {
@@ -403,7 +403,7 @@ namespace MelviRix.Osci
                     {
                         // Converts each raw count to physical units: value = count * scale +
                         // offset.
-                        datas = (from s in shortDatas select (s * yscale + yoffset)).ToArray(); ;
+                        datas = (from s in shortDatas select (s * yscale + yoffset)).ToArray();
                     }
                 }
             }

@@ -88,21 +88,21 @@ namespace MelviRix.Osci
         public bool SetChTrigger(string ch, double level)
         {
             // The edge source must be set before the level, which is addressed per channel.
-            bool ret1 = _comm.Send("TRIGGER:A:EDGE:SOURCE " + ch);
-            if (ret1)
+            bool ret = _comm.Send("TRIGGER:A:EDGE:SOURCE " + ch);
+            if (ret)
             {
                 return _comm.Send("TRIGger:A:LEVel:" + ch + " " + level.ToString("F1", CultureInfo.InvariantCulture));
             }
-            return ret1;
+            return ret;
         }
 
         public bool SetSampleRate(long sampleRate, long recordLength = 1000000)
         {
             // Sets the record length, then the horizontal scale that spreads it over the 10
             // divisions at sampleRate. For example, 1e6 points at 1e6 S/s give 0.1 s/div.
-            double rate = recordLength / (10.0 * sampleRate);
+            double scale = recordLength / (10.0 * sampleRate);
             return _comm.Send("HORizontal:RECOrdlength " + recordLength) &&
-                _comm.Send("HORizontal:SCAle " + rate.ToString(CultureInfo.InvariantCulture));
+                _comm.Send("HORizontal:SCAle " + scale.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool StartSingleAcq()
@@ -347,7 +347,7 @@ namespace MelviRix.Osci
 
                     if (ret)
                     {
-                        datas = (from s in shortDatas select (s * yscale + yoffset)).ToArray(); ;
+                        datas = (from s in shortDatas select (s * yscale + yoffset)).ToArray();
                     }
                 }
             }

@@ -149,7 +149,7 @@ namespace MelviRix.Osci.SimplenessComm
       int packetType = 0;
 
       // The type is read only from a full 10-byte header. Otherwise it is 0.
-      if (_header != null && _header.Length == 10)
+      if (_header != null && _header.Length == HeaderSize)
       {
         packetType = System.BitConverter.ToInt32(_header, 2);
       }
